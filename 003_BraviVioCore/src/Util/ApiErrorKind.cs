@@ -1,0 +1,13 @@
+/*
+ * Kinds of service errors, separating setup, connection, server and data problems.
+ */
+namespace BraviVio.Core.Util;
+
+public enum ApiErrorKind{
+    Configuration,
+    NotConnected,
+    Offline,
+    Server,
+    InvalidData,
+    Rejected
+}
