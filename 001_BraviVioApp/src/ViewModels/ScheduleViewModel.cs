@@ -113,7 +113,7 @@ public sealed partial class ScheduleViewModel : ObservableObject
             SourceText = data.Source switch
             {
                 DataSourceKind.Api => $"Quelle: Sendeplan-API · aktualisiert {data.FetchedAt:HH:mm} Uhr",
-                DataSourceKind.PublicJson => $"Quelle: Sendeplan der Homepage · aktualisiert {data.FetchedAt:HH:mm} Uhr · Sendeplan-API noch nicht verbunden",
+                DataSourceKind.Website => $"Quelle: Sendeplan der Homepage · aktualisiert {data.FetchedAt:HH:mm} Uhr · Sendeplan-API noch nicht verbunden",
                 DataSourceKind.Cache => $"Offline – zwischengespeicherter Sendeplan vom {data.FetchedAt:dd.MM. HH:mm} Uhr",
                 _ => "Der Sendeplan ist zurzeit nicht verfügbar (keine Verbindung zum Server)."
             };
