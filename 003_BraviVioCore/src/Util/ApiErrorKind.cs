@@ -7,6 +7,7 @@ public enum ApiErrorKind{
     Configuration,
     NotConnected,
     Offline,
+    Timeout,
     Server,
     InvalidData,
     Rejected
