@@ -6,6 +6,7 @@
  * once OnStartup has set them. OnExit releases everything in reverse order and flushes the log
  * last.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using BraviVio.App.Services;
@@ -63,7 +64,7 @@ namespace BraviVio.App
             // is already running.
             if (args.Contains("--uninstall-cleanup"))
             {
-                Autostart.Set(false);
+                Autostart.Set(false, "");
                 NotificationService.Uninstall();
                 Shutdown();
                 return;
@@ -85,7 +86,7 @@ namespace BraviVio.App
             // The callback is posted to the UI thread, and Services may not exist yet when it
             // fires, hence the ?. .
             _single = new SingleInstance(() => Ui.Post(() => Services?.ShowMainWindow()),
-                                         launchedOnAutostart: args.Contains("--restart"));
+                                         waitForPrevious: args.Contains("--restart"));
             if (!_single.IsFirst)
             {
                 Log.Info("Player läuft bereits – vorhandenes Fenster wird angezeigt.");

@@ -8,6 +8,7 @@
  * second exit.
  */
 using System.Diagnostics;
+using System.IO;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Reflection;
@@ -250,7 +251,7 @@ public sealed class AppHost : IDisposable
             if (Settings.Current.General.AutoCheckUpdates)
             {
                 await Task.Delay(TimeSpan.FromSeconds(20));
-                await Main.Update.CheckInternalAsync(manualCheck: false);
+                await Main.Update.CheckInternalAsync(manual: false);
             }
         }));
     }

@@ -45,6 +45,27 @@ public sealed class MarqueeText : ContentControl
   #endregion
 
   /// <summary>
+  /// Builds the strip of both copies on a clipping canvas, which lets the strip be wider than the
+  /// control, and hooks loading and resizing to Update.
+  /// </summary>
+  public MarqueeText()
+  {
+    _a = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+    _b = new TextBlock { Visibility = Visibility.Collapsed };
+    _shift = new TranslateTransform();
+    _strip = new StackPanel { Orientation = Orientation.Horizontal, RenderTransform = _shift };
+    _strip.Children.Add(_a);
+    _strip.Children.Add(_b);
+    _canvas = new Canvas { ClipToBounds = true };
+    _canvas.Children.Add(_strip);
+    Content = _canvas;
+    _animatedFor = -1;
+    Loaded += OnLoaded;
+    Unloaded += OnUnloaded;
+    SizeChanged += OnSizeChanged;
+  }
+
+  /// <summary>
   /// Resetting _animatedFor forces Update to rebuild the animation even when the new text happens
   /// to have the same cycle length as the old one.
   /// </summary>

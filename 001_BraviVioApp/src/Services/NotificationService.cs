@@ -4,7 +4,8 @@
  * on this instance goes straight to the balloon. Clicking a toast posts a request to bring the
  * main window to the front.
  */
-using CommunityToolkit.WinUI.Notifications;
+using System.IO;
+using Microsoft.Toolkit.Uwp.Notifications;
 using BraviVio.Core.Logging;
 using Windows.UI.Notifications;
 

@@ -24,7 +24,7 @@ public static class ThemeService
     /// </summary>
     public static string DisplayName(ThemeKind t) => t switch
     {
-        ThemeKind.MysticViolet => "Mystic-Lila",
+        ThemeKind.Mystic => "Mystic-Lila",
         ThemeKind.Dark => "Dark Mode",
         ThemeKind.Light => "Light Mode",
         ThemeKind.Christmas => "Weihnachten",

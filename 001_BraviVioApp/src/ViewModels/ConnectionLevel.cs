@@ -1,6 +1,7 @@
 /*
- * Four states a connection indicator can show: off, busy, ok, problem.
+ * Five states a connection indicator can show: off, connecting, busy, ok, problem.
  */
 namespace BraviVio.App.ViewModels;
 
-public enum ConnectionLevel { Off, Busy, Ok, Problem }
+/// <summary>Verbindungszustand als Punkt in der Player-Karte und in den Verbindungsprüfungen.</summary>
+public enum ConnectionLevel { Off, Connecting, Busy, Ok, Problem }

@@ -21,9 +21,6 @@ using BraviVio.Core.Services;
 
 namespace BraviVio.App.ViewModels;
 
-/// <summary>Verbindungszustand als Punkt in der Player-Karte.</summary>
-public enum ConnectionLevel { Off, Connecting, Ok, Problem }
-
 /// <summary>
 /// Player-Darstellung: Zustand, Titel, Cover, Pegel und Bedienung.
 /// </summary>
@@ -205,7 +202,7 @@ public sealed partial class PlayerViewModel : ObservableObject
     {
         // Without a track DisplayText is only the station name, so there is nothing to copy.
         if (!HasTrack) return;
-        if (Services.Ui.CopyText(DisplayText)) App.Services?.ShowInfo("Kopiert: " + DisplayText, toast: true);
+        if (Services.Ui.CopyText(DisplayText)) App.Services?.ShowInfo("Kopiert: " + DisplayText, true);
     }
 
     // ------------------------------------------------------------------ Engine

@@ -8,6 +8,8 @@
  * restarting.
  */
 using System.Collections.ObjectModel;
+using System.IO;
+using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BraviVio.App.Services;
