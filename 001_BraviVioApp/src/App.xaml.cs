@@ -71,7 +71,7 @@ namespace BraviVio.App
             }
 
             Log.Initialize(AppPaths.LogDirectory);
-            Log.Info($"===== CalnoLor {System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version} startet "
+            Log.Info($"===== BraviVio {System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version} startet "
                      + $"({Environment.OSVersion}, {(Environment.Is64BitProcess ? "64" : "32")}-Bit) =====");
 
             DispatcherUnhandledException += OnDispatcherException;
@@ -103,7 +103,7 @@ namespace BraviVio.App
             catch (Exception ex)
             {
                 Log.Error("Programmstart fehlgeschlagen.", ex);
-                System.Windows.MessageBox.Show("Der CalnoLor konnte nicht gestartet werden.\n\n" + ex.Message
+                System.Windows.MessageBox.Show("Der BraviVio Player konnte nicht gestartet werden.\n\n" + ex.Message
                                 + "\n\nDetails stehen im Fehlerprotokoll:\n" + AppPaths.LogDirectory,
                                 "BraviVio", MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown(1);

@@ -12,8 +12,8 @@ namespace BraviVio.App.Services;
 /// </summary>
 public sealed class SingleInstance : IDisposable
 {
-    private const string MutexName = @"Local\CalnoLor.Instance";
-    private const string EventName = @"Local\CalnoLor.Show";
+    private const string MutexName = @"Local\BraviVio.Instance";
+    private const string EventName = @"Local\BraviVio.Show";
 
     private readonly Mutex _mutex;
     private readonly EventWaitHandle _showEvent;
