@@ -162,6 +162,25 @@ public class AudioTests
     }
 
     [Fact]
+    public void Engine_MovesToTheFallbackAddressAtOnceOnInvalidAudio()
+    {
+        int firstCount = 0;
+        using var engine = NewEngine(new StubAudioOutputFactory(), r =>
+        {
+            if (r.RequestUri!.Host == "b.test") return IcyResponse(Tone, "audio/mpeg", 0, "");
+            Interlocked.Increment(ref firstCount);
+            return IcyResponse(Encoding.UTF8.GetBytes(new string('x', 100_000)), "audio/mpeg", 0, "");
+        }, out _, out var playing);
+
+        engine.Play(new[] { "http://a.test/live", "http://b.test/live" });
+
+        var deadline = Environment.TickCount64 + 10_000;
+        while (!playing.Wait(50) && Environment.TickCount64 < deadline) engine.NotifyNetworkAvailable();
+        Assert.True(playing.IsSet);
+        Assert.Equal(1, firstCount);
+    }
+
+    [Fact]
     public void Mp3Decoder_FindsFramesMidStream_AndRejectsGarbage()
     {
         var decoder = new Mp3StreamDecoder();

@@ -473,9 +473,10 @@ public sealed class RadioEngine : IDisposable
                 fatal = Describe(ex, s.AbortedByRequest);
                 Log.Warn($"Stream-Fehler ({url}): {fatal}", ex is StreamUnavailableException ? null : ex);
                 // Format nicht unterstützt (z. B. defekte/DRM-geschützte Katalogadresse) →
-                // schneller zur nächsten Stream-Adresse desselben Senders wechseln
+                // schneller zur nächsten Stream-Adresse desselben Senders wechseln (unten wird
+                // Schritt 2 zu 3, dem ersten Schritt mit Adresswechsel)
                 if (ex is NotSupportedException or InvalidDataException)
-                    reconnectStep = Math.Max(reconnectStep, 3);
+                    reconnectStep = Math.Max(reconnectStep, 2);
             }
             finally
             {
