@@ -244,6 +244,31 @@ public class AudioTests
     }
 
     [Fact]
+    public void Playback_AppliesVolumeAndMute_AndFeedsTheMeter()
+    {
+        var ring = new PcmRingBuffer(1000);
+        var meter = new LevelMeter();
+        // 100 Hz stereo without prebuffer: the 50 ms volume ramp takes 5 frames.
+        var playback = new PlaybackProvider(ring, 100, 2, new Equalizer(), meter, 0);
+        playback.SetVolume(50, false);
+        playback.SnapVolume();
+        ring.Write(Enumerable.Range(0, 400).Select(i => i % 2 == 0 ? 0.8f : -0.4f).ToArray());
+        var buffer = new float[20];
+
+        playback.Read(buffer, 0, 20);
+        Assert.Equal((0.4f, -0.2f), (buffer[0], buffer[1]));
+        var levels = meter.Take();
+        Assert.Equal((0.4f, 0.2f, 0.4f, 0.2f), (levels.RmsLeft, levels.RmsRight, levels.PeakLeft, levels.PeakRight));
+        Assert.Equal(default, meter.Take());
+        Assert.Equal(-6f, LevelMeter.Levels.ToDb(0.5f), 0.1f);
+
+        playback.SetVolume(50, true);
+        playback.Read(buffer, 0, 20);
+        Assert.True(buffer[0] < 0.4f && buffer[0] > 0f);
+        Assert.All(buffer.Skip(10), v => Assert.Equal(0f, v));
+    }
+
+    [Fact]
     public void RingBuffer_WrapsAroundAndWaitsForSpace()
     {
         var ring = new PcmRingBuffer(8);
