@@ -137,15 +137,19 @@ public class AudioTests
         Assert.Equal(("AAC", 44100, 2), (engine.StreamInfo!.Codec, engine.StreamInfo.SampleRate, engine.StreamInfo.Channels));
     }
 
-    [Fact]
-    public void Engine_RetriesOnErrorStatus_ThenMovesToTheFallbackAddress()
+    [Theory]
+    [InlineData(false, 3, "Serverantwort 503")]     // an error status: three tries, then the next address
+    [InlineData(true, 1, "ungültige Audiodaten")]   // no MP3 in the answer: the next address at once
+    public void Engine_RetriesThenMovesToTheFallbackAddress(bool invalidAudio, int expectedTries, string expectedMessage)
     {
         int firstCount = 0;
         using var engine = NewEngine(new StubAudioOutputFactory(), r =>
         {
             if (r.RequestUri!.Host == "b.test") return IcyResponse(Tone, "audio/mpeg", 0, "");
             Interlocked.Increment(ref firstCount);
-            return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+            return invalidAudio
+                ? IcyResponse(Encoding.UTF8.GetBytes(new string('x', 100_000)), "audio/mpeg", 0, "")
+                : new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
         }, out _, out var playing);
         var messages = new List<string?>();
         engine.StatusMessage += (m, _) => { lock (messages) messages.Add(m); };
@@ -156,28 +160,9 @@ public class AudioTests
         var deadline = Environment.TickCount64 + 10_000;
         while (!playing.Wait(50) && Environment.TickCount64 < deadline) engine.NotifyNetworkAvailable();
         Assert.True(playing.IsSet);
-        Assert.Equal(3, firstCount);
+        Assert.Equal(expectedTries, firstCount);
         Assert.Equal("http://b.test/live", engine.StreamInfo!.StreamUrl);
-        lock (messages) Assert.Contains(messages, m => m?.Contains("Serverantwort 503") == true);
-    }
-
-    [Fact]
-    public void Engine_MovesToTheFallbackAddressAtOnceOnInvalidAudio()
-    {
-        int firstCount = 0;
-        using var engine = NewEngine(new StubAudioOutputFactory(), r =>
-        {
-            if (r.RequestUri!.Host == "b.test") return IcyResponse(Tone, "audio/mpeg", 0, "");
-            Interlocked.Increment(ref firstCount);
-            return IcyResponse(Encoding.UTF8.GetBytes(new string('x', 100_000)), "audio/mpeg", 0, "");
-        }, out _, out var playing);
-
-        engine.Play(new[] { "http://a.test/live", "http://b.test/live" });
-
-        var deadline = Environment.TickCount64 + 10_000;
-        while (!playing.Wait(50) && Environment.TickCount64 < deadline) engine.NotifyNetworkAvailable();
-        Assert.True(playing.IsSet);
-        Assert.Equal(1, firstCount);
+        lock (messages) Assert.Contains(messages, m => m?.Contains(expectedMessage) == true);
     }
 
     [Fact]
