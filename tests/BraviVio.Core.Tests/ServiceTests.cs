@@ -63,13 +63,19 @@ public class ServiceTests
     [Fact]
     public async Task WishboxService_ReadsStatusAndReportsMissingEndpoint()
     {
-        var handler = new FakeHandler(_ => FakeHandler.Json("""{ "open": true, "moderator": "Anna", "maxLength": 30 }"""));
+        var body = """{ "open": true, "moderator": "Anna", "maxLength": 30 }""";
+        var handler = new FakeHandler(_ => FakeHandler.Json(body));
         var status = await new WishboxService(WishConfig, handler.Client(), statePath: Path.Combine(NewFolder(), "state.json")).GetStatusAsync();
         Assert.True(status.Connected);
         Assert.True(status.Status!.IsOpen);
         Assert.Equal("Anna", status.Status.Moderator);
         Assert.Equal(50, status.Status.MaxLength);
         Assert.Equal("test-key", handler.Requests[0].Headers.GetValues("X-RME-Client").Single());
+
+        body = """{ "open": true, "maxLength": null }""";
+        var unset = await new WishboxService(WishConfig, handler.Client(), statePath: Path.Combine(NewFolder(), "state.json")).GetStatusAsync();
+        Assert.True(unset.Connected);
+        Assert.Equal(500, unset.Status!.MaxLength);
 
         var missing = new FakeHandler(_ => new HttpResponseMessage(HttpStatusCode.NotFound));
         var none = await new WishboxService(WishConfig, missing.Client(), statePath: Path.Combine(NewFolder(), "state.json")).GetStatusAsync();
@@ -235,7 +241,7 @@ public class ServiceTests
     {
         var config = new AppConfig { ShoutcastBaseUrl = "https://radio.example.org:8000/", ShoutcastStreamId = 1 };
         var stats = """{ "currentlisteners": 12, "bitrate": "128", "songtitle": "Queen - Bohemian Rhapsody", "streamstatus": 1 }""";
-        var played = """[ { "title": "Queen - Bohemian Rhapsody", "playedat": 1700000000 }, { "title": "ohne Zeit" } ]""";
+        var played = """[ { "title": "Queen - Bohemian Rhapsody", "playedat": 1700000000 }, { "title": "ohne Zeit" }, { "title": "Abba - SOS", "playedat": null } ]""";
         var handler = new FakeHandler(r => FakeHandler.Json(r.RequestUri!.AbsolutePath == "/stats" ? stats : played));
         var client = new ShoutcastStatusClient(config, handler.Client());
 

@@ -126,7 +126,8 @@ public sealed class ShoutcastStatusClient
             // Entries without a string title or an integer playedat are skipped silently rather
             // than failing the whole list.
             if (el.TryGetProperty("title", out var t) && t.ValueKind == JsonValueKind.String
-                && el.TryGetProperty("playedat", out var at) && at.TryGetInt64(out long unix))
+                && el.TryGetProperty("playedat", out var at) && at.ValueKind == JsonValueKind.Number
+                && at.TryGetInt64(out long unix))
             {
                 var track = TrackTitleParser.Parse(t.GetString());
                 if (!track.IsEmpty)

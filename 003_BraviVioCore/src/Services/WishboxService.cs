@@ -101,7 +101,8 @@ public sealed class WishboxService
                 Message = root.TryGetProperty("message", out var message) ? message.GetString() : null,
                 Moderator = root.TryGetProperty("moderator", out var moderator) && moderator.ValueKind == JsonValueKind.String
                     ? moderator.GetString() : null,
-                MaxLength = root.TryGetProperty("maxLength", out var maxLength) && maxLength.TryGetInt32(out var length)
+                MaxLength = root.TryGetProperty("maxLength", out var maxLength) && maxLength.ValueKind == JsonValueKind.Number
+                    && maxLength.TryGetInt32(out var length)
                     ? Math.Clamp(length, 50, 2000) : MaxFieldLength
             };
             return new StatusResult(true, status, null);
