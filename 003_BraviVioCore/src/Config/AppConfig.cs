@@ -37,6 +37,8 @@ public sealed class AppConfig
     public string HomepageUrl { get; set; } = "";
     public string ImprintUrl { get; set; } = "";
     public string PrivacyUrl { get; set; } = "";
+    /// <summary>The station's social media addresses, one button each on the social page.</summary>
+    public List<string> SocialUrls { get; set; } = new();
 
     public static AppConfig Load(string installDirectory, string userConfigFile, ref List<string> warnings)
     {
