@@ -138,14 +138,16 @@ public class AudioTests
     }
 
     [Theory]
-    [InlineData(false, 3, "Serverantwort 503")]     // an error status: three tries, then the next address
-    [InlineData(true, 1, "ungültige Audiodaten")]   // no MP3 in the answer: the next address at once
-    public void Engine_RetriesThenMovesToTheFallbackAddress(bool invalidAudio, int expectedTries, string expectedMessage)
+    [InlineData(false, false, 3, "Serverantwort 503")]     // an error status: three tries, then the next address
+    [InlineData(true, false, 1, "ungültige Audiodaten")]   // no MP3 in the answer: the next address at once
+    [InlineData(true, true, 1, "ungültige Audiodaten")]    // the same after three failures on an earlier address
+    public void Engine_RetriesThenMovesToTheFallbackAddress(bool invalidAudio, bool afterFailedAddress, int expectedTries, string expectedMessage)
     {
         int firstCount = 0;
         using var engine = NewEngine(new StubAudioOutputFactory(), r =>
         {
             if (r.RequestUri!.Host == "b.test") return IcyResponse(Tone, "audio/mpeg", 0, "");
+            if (r.RequestUri!.Host == "z.test") return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
             Interlocked.Increment(ref firstCount);
             return invalidAudio
                 ? IcyResponse(Encoding.UTF8.GetBytes(new string('x', 100_000)), "audio/mpeg", 0, "")
@@ -154,7 +156,9 @@ public class AudioTests
         var messages = new List<string?>();
         engine.StatusMessage += (m, _) => { lock (messages) messages.Add(m); };
 
-        engine.Play(new[] { "http://a.test/live", "http://b.test/live" });
+        engine.Play(afterFailedAddress
+            ? new[] { "http://z.test/live", "http://a.test/live", "http://b.test/live" }
+            : new[] { "http://a.test/live", "http://b.test/live" });
 
         // A network change cuts the waits between attempts short.
         var deadline = Environment.TickCount64 + 10_000;

@@ -473,10 +473,10 @@ public sealed class RadioEngine : IDisposable
                 fatal = Describe(ex, s.AbortedByRequest);
                 Log.Warn($"Stream-Fehler ({url}): {fatal}", ex is StreamUnavailableException ? null : ex);
                 // Format nicht unterstützt (z. B. defekte/DRM-geschützte Katalogadresse) →
-                // schneller zur nächsten Stream-Adresse desselben Senders wechseln (unten wird
-                // Schritt 2 zu 3, dem ersten Schritt mit Adresswechsel)
+                // schneller zur nächsten Stream-Adresse desselben Senders wechseln (unten wird der
+                // Schritt zum nächsten Vielfachen von 3, dem nächsten Schritt mit Adresswechsel)
                 if (ex is NotSupportedException or InvalidDataException)
-                    reconnectStep = Math.Max(reconnectStep, 2);
+                    reconnectStep += 2 - reconnectStep % 3;
             }
             finally
             {

@@ -42,7 +42,8 @@ public sealed class CoverService
         if (track.IsEmpty || track.NoTitle || string.IsNullOrWhiteSpace(track.Artist))
             return track;
 
-        if (_memory.TryGetValue(track.Key, out var cached))
+        // A remembered picture that the cache trim has deleted since is looked up again.
+        if (_memory.TryGetValue(track.Key, out var cached) && (cached.path == null || File.Exists(cached.path)))
             return track with { Album = cached.album, CoverPath = cached.path };
 
         // The file name is the first 20 hex characters of the SHA-1 of the track key, and the
