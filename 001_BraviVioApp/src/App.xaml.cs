@@ -136,7 +136,7 @@ namespace BraviVio.App
                 if (!File.Exists(file))
                 {
                     var res = GetResourceStream(new Uri("pack://application:,,,/Assets/emblem-128.png"));
-                    if (res != null) { using var fs = File.Create(file); res.Stream.CopyTo(fs); }
+                    if (res != null) { using var rs = res.Stream; using var fs = File.Create(file); rs.CopyTo(fs); }
                 }
                 return file;
             }

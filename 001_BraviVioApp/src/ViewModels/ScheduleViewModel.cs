@@ -171,6 +171,12 @@ public sealed partial class ScheduleViewModel : ObservableObject
     /// </summary>
     private ScheduleEntry? _lastCurrent;
 
+    /// <summary>
+    /// The last show seen on air, kept through passes without a show, so the show after a gap
+    /// still counts as a change.
+    /// </summary>
+    private ScheduleEntry? _lastShow;
+
     private void UpdateCurrent()
     {
         var now = DateTimeOffset.Now;
@@ -204,17 +210,19 @@ public sealed partial class ScheduleViewModel : ObservableObject
         }
         else ProgressText = "";
 
-        // On the first pass _lastCurrent is null, so no ShowChanged fires.
-        if (cur != null && _lastCurrent != null)
+        // Until a show has been seen on air _lastShow is null, so the first pass fires no ShowChanged.
+        if (cur != null && _lastShow != null)
         {
-            if (cur.Start != _lastCurrent.Start || cur.Title != _lastCurrent.Title)
+            if (cur.Start != _lastShow.Start || cur.Title != _lastShow.Title)
                 ShowChanged?.Invoke(new ShowItem(cur));
         }
-        // Auto-DJ-Titel / Moderator kommen nur mit dem Sendeplan → bei einer neuen Sendung nachladen.
-        if (_lastCurrent != null && cur?.Start != _lastCurrent.Start && !IsLoading)
+        // Auto-DJ-Titel / Moderator kommen nur mit dem Sendeplan → bei einer neuen Sendung nachladen
+        // (auch nach einer Lücke ohne Sendung); der erste Durchlauf läuft in LoadAsync.
+        if (cur?.Start != _lastCurrent?.Start && !IsLoading)
             _ = LoadAsync();
         // Assigned only after both comparisons, which need the previous pass's entry.
         _lastCurrent = cur;
+        _lastShow = cur ?? _lastShow;
         CurrentChanged?.Invoke(cur);
     }
 
