@@ -53,7 +53,10 @@ public sealed class WasapiOutputFactory : IAudioOutputFactory, IDisposable
                 // The default device's ID is used only to flag that entry in the list. If the
                 // query fails, no entry is flagged.
                 if (en.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
-                    defaultId = en.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).ID;
+                {
+                    using var def = en.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    defaultId = def.ID;
+                }
             }
             catch { }
 
@@ -62,8 +65,11 @@ public sealed class WasapiOutputFactory : IAudioOutputFactory, IDisposable
             {
                 // A device whose properties cannot be read is skipped, so one broken endpoint does
                 // not empty the list.
-                try { list.Add(new AudioDevice(d.ID, d.FriendlyName, d.ID == defaultId)); }
-                catch (Exception ex) { Log.Debug($"Gerät übersprungen: " + ex.Message); }
+                using (d)
+                {
+                    try { list.Add(new AudioDevice(d.ID, d.FriendlyName, d.ID == defaultId)); }
+                    catch (Exception ex) { Log.Debug($"Gerät übersprungen: " + ex.Message); }
+                }
             }
             return (IReadOnlyList<AudioDevice>)list;
         });
@@ -129,12 +135,12 @@ public sealed class WasapiOutputFactory : IAudioOutputFactory, IDisposable
         /// </summary>
         private void Changed()
         {
-            _debounce?.Dispose();
-            _debounce = new Timer(_ =>
+            // The swap is atomic, so calls on several notification threads leave one timer.
+            Interlocked.Exchange(ref _debounce, new Timer(_ =>
             {
                 try { _f.DevicesChanged?.Invoke(); }
                 catch (Exception ex) { Log.Warn("DevicesChanged", ex); }
-            }, null, 500, Timeout.Infinite);
+            }, null, 500, Timeout.Infinite))?.Dispose();
         }
 
         public void OnDeviceStateChanged(string deviceId, DeviceState newState) => Changed();
