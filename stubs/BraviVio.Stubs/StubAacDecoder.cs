@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows Media Foundation AAC decoder (MfAacDecoder in 002_BraviVioWindows, which
+ * Stand-in for the Windows Media Foundation AAC decoder (MfAacDecoder in BraviVio.Windows, which
  * needs Windows): for each ADTS frame it gives 1024 silent samples per channel at the rate and
  * channel count of the frame's header.
  */

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the sound device (the WASAPI output and device list of 002_BraviVioWindows, which
+ * Stand-in for the sound device (the WASAPI output and device list of BraviVio.Windows, which
  * need Windows): an IAudioOutputFactory with one device whose output pulls its sample provider in
  * real time on its own thread, 10 ms at a time, and keeps every sample it played, so a test can see
  * what reached the "speaker". It never reports device changes or failures.

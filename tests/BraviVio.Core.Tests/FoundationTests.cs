@@ -79,7 +79,7 @@ public class FoundationTests
     [Fact]
     public void AppConfig_ShippedInstallFile_LoadsWithoutWarnings()
     {
-        var appDir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile())!, "..", "..", "001_BraviVioApp"));
+        var appDir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile())!, "..", "..", "BraviVio.App"));
         var warnings = new List<string>();
         var config = AppConfig.Load(appDir, Path.Combine(appDir, "keine-benutzerdatei.json"), ref warnings);
         Assert.Empty(warnings);
