@@ -131,7 +131,7 @@ public sealed class Mp3StreamDecoder : IStreamDecoder
             _ => NLayer.MpegLayer.Unknown,
         };
         // Both libraries number the modes alike: stereo, joint stereo, dual channel, mono.
-        public MpegChannelMode ChannelMode => (MpegChannelMode)(int)_frame.ChannelMode;
+        public MpegChannelMode ChannelMode => (MpegChannelMode)_frame.ChannelMode;
         public int ChannelModeExtension => _frame.ChannelExtension;
         public int SampleCount => _frame.SampleCount;
         public int BitRateIndex => _frame.BitRateIndex;

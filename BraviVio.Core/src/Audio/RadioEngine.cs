@@ -360,7 +360,7 @@ public sealed class RadioEngine : IDisposable
         {
             // The modulo wraps the index, for example index 3 with two URLs picks the second URL.
             string url = s.Urls[urlIndex % s.Urls.Count];
-            string? fatal = null;
+            string? failureMessage = null;
             try
             {
                 // The first attempt keeps the Connecting state set by Play; only after a working
@@ -460,8 +460,8 @@ public sealed class RadioEngine : IDisposable
                 // watchdog or a user request aborted it; the message feeds the retry status.
                 if (!ct.IsCancellationRequested)
                 {
-                    fatal = s.AbortedByRequest ? "Neuverbindung angefordert." : "Die Verbindung zum Radiostream wurde unterbrochen.";
-                    Log.Warn($"Stream beendet ({url}): {fatal}", null);
+                    failureMessage = s.AbortedByRequest ? "Neuverbindung angefordert." : "Die Verbindung zum Radiostream wurde unterbrochen.";
+                    Log.Warn($"Stream beendet ({url}): {failureMessage}", null);
                 }
             }
             catch (Exception) when (ct.IsCancellationRequested)
@@ -470,8 +470,8 @@ public sealed class RadioEngine : IDisposable
             }
             catch (Exception ex)
             {
-                fatal = Describe(ex, s.AbortedByRequest);
-                Log.Warn($"Stream-Fehler ({url}): {fatal}", ex is StreamUnavailableException ? null : ex);
+                failureMessage = Describe(ex, s.AbortedByRequest);
+                Log.Warn($"Stream-Fehler ({url}): {failureMessage}", ex is StreamUnavailableException ? null : ex);
                 // Format nicht unterstützt (z. B. defekte/DRM-geschützte Katalogadresse) →
                 // schneller zur nächsten Stream-Adresse desselben Senders wechseln (unten wird der
                 // Schritt zum nächsten Vielfachen von 3, dem nächsten Schritt mit Adresswechsel)
@@ -495,7 +495,7 @@ public sealed class RadioEngine : IDisposable
             // only if it is still current.
             if (!AutoReconnect && !requested)
             {
-                StatusMessage?.Invoke((fatal ?? "Verbindung beendet.") + " Die automatische Wiederverbindung ist ausgeschaltet.", true);
+                StatusMessage?.Invoke((failureMessage ?? "Verbindung beendet.") + " Die automatische Wiederverbindung ist ausgeschaltet.", true);
                 SetState(PlayerState.Error);
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
@@ -517,7 +517,7 @@ public sealed class RadioEngine : IDisposable
             int delay = requested ? 0 : ReconnectDelaysSeconds[Math.Min(reconnectStep - 1, ReconnectDelaysSeconds.Length - 1)];
             if (!requested)
             {
-                StatusMessage?.Invoke($"{fatal} Neuer Versuch in {delay} s …", true);
+                StatusMessage?.Invoke($"{failureMessage} Neuer Versuch in {delay} s …", true);
                 SetState(wasConnected ? PlayerState.Reconnecting : PlayerState.Connecting);
             }
 
@@ -740,17 +740,17 @@ public sealed class RadioEngine : IDisposable
             // A null id opens the current default device.
             output = _outputs.Create(_deviceId);
 
-            ISampleProvider ch = s.Playback;
+            ISampleProvider provider = s.Playback;
             // Gerät kann abweichende Rate/Kanalzahl verlangen → anpassen
             if (output.DeviceSampleRate != s.Playback.WaveFormat.SampleRate)
-                ch = new WdlResamplingSampleProvider(ch, output.DeviceSampleRate);
-            if (output.DeviceChannels != ch.WaveFormat.Channels)
-                ch = new ChannelAdapter(ch, output.DeviceChannels);
+                provider = new WdlResamplingSampleProvider(provider, output.DeviceSampleRate);
+            if (output.DeviceChannels != provider.WaveFormat.Channels)
+                provider = new ChannelAdapter(provider, output.DeviceChannels);
 
             // The handler captures this particular output, so OnOutputFailed can ignore failures
             // from outputs that have already been replaced.
             output.Failed += ex => OnOutputFailed(s, output, ex);
-            output.Init(ch);
+            output.Init(provider);
             output.Play();
 
             // Output is assigned only after Init and Play succeeded, so other code never sees a

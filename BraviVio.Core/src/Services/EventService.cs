@@ -50,14 +50,14 @@ public sealed class EventService
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)
         {
-            var ex2 = ApiException.From(ex, "Veranstaltungs-API");
+            var api = ApiException.From(ex, "Veranstaltungs-API");
             // The cached list is filtered again because events may have ended since it was saved.
             var cached = JsonFile.Load(AppPaths.EventsCacheFile, () => new List<EventItem>()).Value
                 .Where(e => (e.End ?? e.Start.AddHours(6)) > DateTimeOffset.Now).ToList();
             // After an error, Connected stays true only when the error was neither a missing
             // connection nor a timeout and the cache still has events.
-            bool offline = ex2.Kind == ApiErrorKind.NotConnected || ex2.Kind == ApiErrorKind.Timeout;
-            return new Result(cached, !offline && cached.Count > 0, cached.Count > 0, ex2.Message);
+            bool offline = api.Kind == ApiErrorKind.NotConnected || api.Kind == ApiErrorKind.Timeout;
+            return new Result(cached, !offline && cached.Count > 0, cached.Count > 0, api.Message);
         }
     }
 

@@ -95,8 +95,7 @@ public sealed class ShoutcastStatusClient
         // A missing or non-numeric value reads as 0. Both 128 and "128" parse to 128.
         static int Int(JsonElement el, string name)
         {
-            string? s = Str(el, name);
-            return int.TryParse(s, out int v) ? v : 0;
+            return int.TryParse(Str(el, name), out int v) ? v : 0;
         }
 
         string? songtitle = Str(root, "songtitle");
