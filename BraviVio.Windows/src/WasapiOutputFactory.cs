@@ -68,10 +68,10 @@ public sealed class WasapiOutputFactory : IAudioOutputFactory, IDisposable
                 using (d)
                 {
                     try { list.Add(new AudioDevice(d.ID, d.FriendlyName, d.ID == defaultId)); }
-                    catch (Exception ex) { Log.Debug($"Gerät übersprungen: " + ex.Message); }
+                    catch (Exception ex) { Log.Debug("Gerät übersprungen: " + ex.Message); }
                 }
             }
-            return (IReadOnlyList<AudioDevice>)list;
+            return list;
         });
 
     public IAudioOutput Create(string? deviceId)
@@ -101,7 +101,7 @@ public sealed class WasapiOutputFactory : IAudioOutputFactory, IDisposable
                 if (!has) throw new NoAudioDeviceException("Kein Audioausgabegerät vorhanden.");
                 device = en.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             }
-            return (IAudioOutput)new WasapiAudioOutput(device);
+            return new WasapiAudioOutput(device);
         });
 
     /// <summary>
@@ -125,9 +125,9 @@ public sealed class WasapiOutputFactory : IAudioOutputFactory, IDisposable
 
     private sealed class NotificationClient : IMMNotificationClient
     {
-        private readonly WasapiOutputFactory _f;
+        private readonly WasapiOutputFactory _factory;
         private Timer? _debounce;
-        public NotificationClient(WasapiOutputFactory f) => _f = f;
+        public NotificationClient(WasapiOutputFactory factory) => _factory = factory;
 
         /// <summary>
         /// Each call cancels the pending timer and starts a new one. A burst of events spaced less
@@ -138,7 +138,7 @@ public sealed class WasapiOutputFactory : IAudioOutputFactory, IDisposable
             // The swap is atomic, so calls on several notification threads leave one timer.
             Interlocked.Exchange(ref _debounce, new Timer(_ =>
             {
-                try { _f.DevicesChanged?.Invoke(); }
+                try { _factory.DevicesChanged?.Invoke(); }
                 catch (Exception ex) { Log.Warn("DevicesChanged", ex); }
             }, null, 500, Timeout.Infinite))?.Dispose();
         }
@@ -155,7 +155,7 @@ public sealed class WasapiOutputFactory : IAudioOutputFactory, IDisposable
             // Nicht synchron im COM-Benachrichtigungsthread feuern, sondern im Thread-Pool.
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
-                try { _f.DefaultDeviceChanged?.Invoke(); }
+                try { _factory.DefaultDeviceChanged?.Invoke(); }
                 catch (Exception ex) { Log.Warn("DefaultDeviceChanged", ex); }
             });
             // A new default also changes the default flags in the device list, so the debounced
