@@ -35,7 +35,7 @@ public sealed class MarqueeText : ContentControl
 
   private readonly Canvas _canvas;
   private readonly StackPanel _strip;
-  private readonly TextBlock _a, _b;
+  private readonly TextBlock _first, _second;
   private readonly TranslateTransform _shift;
   /// <summary>
   /// Cycle length (text width plus gap) that the current animation was built for; -1 means no
@@ -50,12 +50,12 @@ public sealed class MarqueeText : ContentControl
   /// </summary>
   public MarqueeText()
   {
-    _a = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-    _b = new TextBlock { Visibility = Visibility.Collapsed };
+    _first = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+    _second = new TextBlock { Visibility = Visibility.Collapsed };
     _shift = new TranslateTransform();
     _strip = new StackPanel { Orientation = Orientation.Horizontal, RenderTransform = _shift };
-    _strip.Children.Add(_a);
-    _strip.Children.Add(_b);
+    _strip.Children.Add(_first);
+    _strip.Children.Add(_second);
     _canvas = new Canvas { ClipToBounds = true };
     _canvas.Children.Add(_strip);
     Content = _canvas;
@@ -69,11 +69,11 @@ public sealed class MarqueeText : ContentControl
   /// Resetting _animatedFor forces Update to rebuild the animation even when the new text happens
   /// to have the same cycle length as the old one.
   /// </summary>
-  private void TextChanged() { _a.Text = Text ?? ""; _b.Text = Text ?? ""; _animatedFor = -1; InvalidateMeasure(); Update(); }
+  private void TextChanged() { _first.Text = Text ?? ""; _second.Text = Text ?? ""; _animatedFor = -1; InvalidateMeasure(); Update(); }
 
   private Size NaturalSize()
   {
-    var probe = new TextBlock { Text = _a.Text, FontFamily = FontFamily, FontSize = FontSize, FontWeight = FontWeight, FontStyle = FontStyle, FontStretch = FontStretch };
+    var probe = new TextBlock { Text = _first.Text, FontFamily = FontFamily, FontSize = FontSize, FontWeight = FontWeight, FontStyle = FontStyle, FontStretch = FontStretch };
     probe.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
     return probe.DesiredSize;
   }
@@ -99,10 +99,10 @@ public sealed class MarqueeText : ContentControl
     if(natural <= width + 0.5 || !SystemParameters.ClientAreaAnimation)
     {
       Stop();
-      _b.Visibility = Visibility.Collapsed; _a.Width = width; return;
+      _second.Visibility = Visibility.Collapsed; _first.Width = width; return;
     }
-    _a.Width = double.NaN; _b.Visibility = Visibility.Visible;
-    _b.Margin = new Thickness(Gap, 0,0,0);
+    _first.Width = double.NaN; _second.Visibility = Visibility.Visible;
+    _second.Margin = new Thickness(Gap, 0,0,0);
     var cycle = natural + Gap;
     // Width changes that leave the cycle unchanged keep the running animation, so resizing does
     // not restart the scroll.

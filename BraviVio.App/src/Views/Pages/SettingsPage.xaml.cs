@@ -25,8 +25,7 @@ public partial class SettingsPage : UserControl
                 return;
             }
 
-            Slider? slider = FindSlider(src);
-            if (slider?.DataContext is EqBand band)
+            if (FindSlider(src)?.DataContext is EqBand band)
             {
                 band.Gain = 0;
                 e.Handled = true;
