@@ -13,7 +13,7 @@ using BraviVio.Core.Services;
 
 namespace BraviVio.App.ViewModels;
 
-/// <summary>Titelverlauf (Donor-Feature 4) – vorne ist der aktuelle Titel.</summary>
+/// <summary>Titelverlauf – vorne ist der aktuelle Titel.</summary>
 public sealed partial class HistoryViewModel : ObservableObject
 {
     private readonly HistoryService _history;

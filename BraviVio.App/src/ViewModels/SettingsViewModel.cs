@@ -245,7 +245,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void ResetEqualizer() => EqualizerPreset = EqualizerPreset == "Neutral" ? "Neutral" : "Neutral";
+    private void ResetEqualizer() => EqualizerPreset = "Neutral";
 
     // --------------------------------- Design --------------------------------
     public ThemeKind Theme

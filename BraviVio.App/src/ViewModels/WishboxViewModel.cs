@@ -49,7 +49,7 @@ public sealed partial class WishboxViewModel : ObservableObject
     /// <summary>Anzeige bzw. Fehlermeldung des Status.</summary>
     [ObservableProperty] private string _statusText = "Status wird geprüft …";
 
-    [ObservableProperty] private int _maxLength = 500;
+    [ObservableProperty] private int _maxLength = WishboxService.MaxFieldLength;
 
     public WishboxViewModel(WishboxService service)
     {
